@@ -46,6 +46,10 @@ namespace XmltvEnhancer.Modules
                 }
                 return Response.AsRedirect("/log", RedirectResponse.RedirectType.SeeOther);
             };
+            this.Get["/log"] = x =>
+            {
+                return View["log", _memorylogger.Logs];
+            };
 
             this.Get["/settings"] = p =>
             {

@@ -34,6 +34,8 @@ namespace XmltvEnhancer.Modules
 
                 Settings.Instance.SeriesList.RemoveAt(p.id);
 
+                Settings.Instance.Save();
+
                 return this.Request.IsAjaxRequest() ? Response.AsJson(Settings.Instance.SeriesList) : Response.AsRedirect("/serieslist");
             };
 

@@ -17,7 +17,7 @@ namespace XmltvEnhancer.Scheduler
         public MyScheduler()
         {
             var schedFact = new StdSchedulerFactory();
-            _scheduler = schedFact.GetScheduler();
+            _scheduler = schedFact.GetScheduler().Result;
 
             _job = JobBuilder.Create<SpawnProcessJob>()
                              .WithIdentity("XmltvGrabberJob")
@@ -87,9 +87,10 @@ namespace XmltvEnhancer.Scheduler
             try
             {
                 ITrigger trigger = CreateTrigger();
-                 // This replaces only an existing "cron" trigger; it does not add the job if
-                 // Schedule never registered it.
-                 _scheduler.RescheduleJob(new TriggerKey("cron"), trigger);
+                 // This replaces an existing "cron" trigger; where Schedule never registered
+                 // the job, it is scheduled now.
+                 if (_scheduler.RescheduleJob(new TriggerKey("cron"), trigger).Result == null)
+                     _scheduler.ScheduleJob(_job, trigger);
 
              Logger.Info("Rescheduled");
             }

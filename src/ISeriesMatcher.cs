@@ -1,0 +1,9 @@
+namespace XmltvEnhancer
+{
+    public interface ISeriesMatcher
+    {
+        string Name { get; set; }
+        int TvdbId { get; set; }
+        bool Match(string name);
+    }
+}
