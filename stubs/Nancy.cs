@@ -1,4 +1,4 @@
-// Stand-in for Nancy: routes, views, JSON, redirects, form binding and a self host over HttpListener.
+// Stand-in for Nancy: modules, views, binding and a self host over HttpListener.
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -131,30 +131,29 @@ namespace Nancy.Hosting.Self
         {
             while (_listener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = _listener.GetContext();
+                    var context = _listener.GetContext();
+                    Response response;
+                    try
+                    {
+                        response = Dispatch(context.Request);
+                    }
+                    catch (Exception)
+                    {
+                        response = new Response { StatusCode = 500 };
+                    }
+                    context.Response.StatusCode = response.StatusCode;
+                    context.Response.ContentType = response.ContentType;
+                    context.Response.RedirectLocation = response.Location;
+                    var body = Encoding.UTF8.GetBytes(response.Body);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
                 }
                 catch (HttpListenerException)
                 {
-                    return;
+                    // Stopped, or the client went away.
                 }
-                Response response;
-                try
-                {
-                    response = Dispatch(context.Request);
-                }
-                catch (Exception)
-                {
-                    response = new Response { StatusCode = 500 };
-                }
-                context.Response.StatusCode = response.StatusCode;
-                context.Response.ContentType = response.ContentType;
-                context.Response.RedirectLocation = response.Location;
-                var body = Encoding.UTF8.GetBytes(response.Body);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for TvdbLib and TheTVDB's web service: reads the series records the service sends from a local folder.
+// Stand-in for TvdbLib and TheTVDB's web service: reads the series records from a local folder.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
