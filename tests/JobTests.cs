@@ -112,7 +112,7 @@ namespace XmltvEnhancer.Tests
         {
             var settings = Settings.Instance;
             settings.CronIsActive = true;
-            settings.CronExpression = "not cron";
+            settings.CronExpression = "0 0 20 1 1 ? 2020";
             new MyScheduler().Schedule();
             Assert.False(settings.CronIsActive);
 

@@ -38,7 +38,7 @@ namespace XmltvEnhancer.Scheduler
             {
                 ITrigger trigger = CreateTrigger();
 
-                _scheduler.ScheduleJob(_job, trigger);
+                _scheduler.ScheduleJob(_job, trigger).Wait();
 
                 Logger.Info("Scheduler Started.");
             }
@@ -90,7 +90,7 @@ namespace XmltvEnhancer.Scheduler
                  // This replaces an existing "cron" trigger; where Schedule never registered
                  // the job, it is scheduled now.
                  if (_scheduler.RescheduleJob(new TriggerKey("cron"), trigger).Result == null)
-                     _scheduler.ScheduleJob(_job, trigger);
+                     _scheduler.ScheduleJob(_job, trigger).Wait();
 
              Logger.Info("Rescheduled");
             }
