@@ -62,11 +62,10 @@ namespace XmltvEnhancer.Scheduler
                 // settings.
                 Settings.Instance.CronExpression = "0 0 20 * * ?";
             }
-            ITrigger trigger = TriggerBuilder.Create()
-                                              .WithCronSchedule(Settings.Instance.CronExpression)
-                                              .WithIdentity("cron")
-                                              .Build();
-            return trigger;
+            return TriggerBuilder.Create()
+                                 .WithCronSchedule(Settings.Instance.CronExpression)
+                                 .WithIdentity("cron")
+                                 .Build();
         }
 
 
