@@ -40,12 +40,12 @@ namespace XmltvEnhancer
                 {
                     _logger.Warn("Not enough arguments for climode. climode [input] [output]");
                 }
-                var xm = new XmltvEnhancer();
+                var enhancer = new XmltvEnhancer();
                 try
                 {
                     // The first argument is the input listing file and the second the output path;
                     // an enhancement failure is logged and the process still exits normally.
-                    xm.Enhance(args[2], args[3]);
+                    enhancer.Enhance(args[2], args[3]);
                 }
                 catch(Exception ex)
                 {

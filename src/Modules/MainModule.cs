@@ -15,7 +15,7 @@ namespace XmltvEnhancer.Modules
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static MemoryTarget _memorylogger = LogManager.Configuration.FindTargetByName("memorylog") as MemoryTarget;
-        private static Process _pro;
+        private static Process _process;
 
         public MainModule()
         {
@@ -31,13 +31,13 @@ namespace XmltvEnhancer.Modules
                 try
                 {
                     var startInfo = new ProcessStartInfo(Settings.Instance.XmltvGrabberPath) { CreateNoWindow = true };
-                    if (_pro != null && !_pro.HasExited)
+                    if (_process != null && !_process.HasExited)
                     {
                         Logger.Info("Already grabbing...");
                         return Response.AsRedirect("/log", RedirectResponse.RedirectType.SeeOther);
                     }
                     Logger.Info("Start Process {0}", Settings.Instance.XmltvGrabberPath);
-                    _pro = Process.Start(startInfo);
+                    _process = Process.Start(startInfo);
                     Logger.Info("EndProcess");
                 }
                 catch (Exception ex)
