@@ -35,7 +35,7 @@ namespace XmltvEnhancer
             {
                 _logger.Info("Xmltv Enhancer started in CLI mode");
                 // Only a warning is logged; with fewer than four arguments the args[2] or args[3]
-                // access below throws before the try block.
+                // access below throws in the try block and is logged.
                 if (args.Length < 4)
                 {
                     _logger.Warn("Not enough arguments for climode. climode [input] [output]");
